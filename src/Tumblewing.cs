@@ -53,7 +53,7 @@ public class Tumblewing : BaseUnityPlugin
 
     internal void Patch()
     {
-        // Created once and reused, so UnpatchSelf on the same instance undoes these patches.
+        // Created once and reused, so UnpatchAll with this instance's ID undoes these patches.
         Harmony ??= new Harmony(Info.Metadata.GUID);
 
         Harmony.PatchAll();
@@ -61,7 +61,7 @@ public class Tumblewing : BaseUnityPlugin
 
     internal void Unpatch()
     {
-        Harmony?.UnpatchSelf();
+        Harmony?.UnpatchAll(Harmony.Id);
     }
 
     private void Update()

@@ -1,0 +1,40 @@
+using System;
+using System.IO;
+
+// Harmony patches are process-wide, so no two tests may run at once.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+/// <summary>
+/// Loads the plug-in once, the way the example does, and starts each test from the default settings
+/// on the host.
+/// </summary>
+public abstract class PluginTest
+{
+    protected PluginTest()
+    {
+        if (Tumblewing.Instance is null)
+            Scene.LoadPlugin();
+
+        Tumblewing.AllowGroundTumbleActivation.Value = true;
+        Tumblewing.RequireManualTumble.Value = true;
+        Tumblewing.EnableRecharge.Value = true;
+        SemiFunc.masterClientOrSingleplayer = true;
+    }
+
+    protected static string CaptureLog(Action action)
+    {
+        TextWriter console = Console.Out;
+        StringWriter log = new();
+        Console.SetOut(log);
+        try
+        {
+            action();
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+
+        return log.ToString();
+    }
+}
