@@ -2,7 +2,7 @@ using UnityEngine;
 
 /// <summary>
 /// The host's part: loads the plug-in as BepInEx does and builds one local player of the game with
-/// tumble wings, its camera, tumble, hurt collider and wings logic.
+/// tumble wings, its camera, tumble, hurt collider, wings logic and wings bar.
 /// </summary>
 public sealed class Scene
 {
@@ -12,13 +12,14 @@ public sealed class Scene
     public readonly PhysGrabObject GrabObject;
     public readonly HurtCollider HurtCollider;
     public readonly ItemUpgradePlayerTumbleWingsLogic WingsLogic;
+    public readonly TumbleWingsUI WingsUI;
 
     public Scene(float upgradeTumbleWings)
     {
         GameObject player = new("Player");
         Controller = player.AddComponent<PlayerController>();
         Controller.CollisionController = player.AddComponent<PlayerCollisionController>();
-        Avatar = player.AddComponent<PlayerAvatar>();
+        Avatar = PlayerAvatar.instance = player.AddComponent<PlayerAvatar>();
         Avatar.isLocal = true;
         Avatar.steamID = "76561190000000001";
         Avatar.upgradeTumbleWings = upgradeTumbleWings;
@@ -46,6 +47,8 @@ public sealed class Scene
         WingsLogic.fetchComplete = true;
         Avatar.upgradeTumbleWingsLogic = WingsLogic;
 
+        WingsUI = new GameObject("Tumble Wings UI").AddComponent<TumbleWingsUI>();
+        WingsUI.imageBar = new GameObject("Bar").AddComponent<UnityEngine.UI.Image>();
         StatsManager.instance = new GameObject("Stats Manager").AddComponent<StatsManager>();
     }
 
@@ -55,11 +58,12 @@ public sealed class Scene
     public static Tumblewing LoadPlugin() => new GameObject("BepInEx_Manager").AddComponent<Tumblewing>();
 
     /// <summary>
-    /// One physics step of the game.
+    /// One physics step and one frame of the game.
     /// </summary>
     public void Step()
     {
         Tumble.FixedUpdate();
         WingsLogic.FixedUpdate();
+        WingsUI.Update();
     }
 }

@@ -1166,3 +1166,198 @@ internal static class TumbleWingsFlightPatch
         return true;
     }
 }
+
+/// <summary>
+/// Acts only for the local PlayerAvatar.instance while it is tumbling. Bar width equals the
+/// remaining fraction, for example 5 s left of 20 s gives 0.25. With no flight active, the bar
+/// shows the cooldown progress instead: red while locked, orange otherwise.
+/// </summary>
+[HarmonyPatch(typeof(TumbleWingsUI), "Update")]
+internal static class TumbleWingsUIPatch
+{
+    private static readonly Color OrangeBarColor = new(1f, 0.5f, 0f);
+
+    [HarmonyPostfix]
+    private static void Postfix(TumbleWingsUI __instance)
+    {
+        PlayerAvatar avatar = PlayerAvatar.instance;
+        if (!avatar || !avatar.isTumbling || avatar.isDisabled)
+        {
+            return;
+        }
+
+        ItemUpgradePlayerTumbleWingsLogic logic = avatar.upgradeTumbleWingsLogic;
+        if (!logic || !__instance.imageBar)
+        {
+            return;
+        }
+
+        if (TumbleWingsFlightPatch.TryGetFlightProgress(logic, out float progress))
+        {
+            __instance.imageBar.color = Color.white;
+        }
+        else if (TumbleWingsFlightPatch.TryGetCooldownProgress(logic, out progress, out bool isLocked))
+        {
+            __instance.imageBar.color = isLocked ? Color.red : OrangeBarColor;
+        }
+        else
+        {
+            return;
+        }
+
+        Traverse.Create(__instance).Method("Show").GetValue();
+        Vector3 barScale = __instance.imageBar.rectTransform.localScale;
+        barScale.x = progress;
+        __instance.imageBar.rectTransform.localScale = barScale;
+    }
+}
+
+/// <summary>
+/// Second TumbleSet patch, for tumble starts on the host or in singleplayer. It records the
+/// tumble origin. For a manual start with wings, the original call sees tumbleLaunch as 0, and
+/// the postfix restores it.
+/// </summary>
+[HarmonyPatch(typeof(PlayerTumble), nameof(PlayerTumble.TumbleSet))]
+internal static class TumbleWingsLaunchBoostPatch
+{
+    private sealed class LaunchPatchState
+    {
+        public bool ShouldRestore;
+        public int CachedLaunchLevel;
+    }
+
+    [HarmonyPrefix]
+    private static void Prefix(PlayerTumble __instance, bool _isTumbling, bool _playerInput, out LaunchPatchState __state)
+    {
+        // Always created, so the postfix never receives null.
+        __state = new LaunchPatchState();
+        if (!SemiFunc.IsMasterClientOrSingleplayer() || !_isTumbling)
+        {
+            return;
+        }
+
+        PlayerAvatar avatar = __instance.playerAvatar;
+        if (!avatar)
+        {
+            return;
+        }
+
+        Traverse tumbleTraverse = Traverse.Create(__instance);
+        bool wasTumbling = tumbleTraverse.Field("isTumbling").GetValue<bool>();
+
+        // Only the change into tumbling records an origin. A repeated start while already
+        // tumbling keeps the first one.
+        if (!wasTumbling)
+        {
+            TumbleWingsFlightPatch.RecordTumbleStart(
+                __instance,
+                _playerInput);
+        }
+
+        if (!_playerInput)
+        {
+            return;
+        }
+
+        float baseTumbleWings = Traverse.Create(avatar).Field("upgradeTumbleWings").GetValue<float>();
+        if (baseTumbleWings <= 0f || wasTumbling)
+        {
+            return;
+        }
+
+        // The cached value is written back in the postfix, whose early return is controlled by
+        // ShouldRestore.
+        int launchLevel = tumbleTraverse.Field("tumbleLaunch").GetValue<int>();
+
+        __state.ShouldRestore = true;
+        __state.CachedLaunchLevel = launchLevel;
+        tumbleTraverse.Field("tumbleLaunch").SetValue(0);
+    }
+
+    [HarmonyPostfix]
+    private static void Postfix(PlayerTumble __instance, LaunchPatchState __state)
+    {
+        if (!__state.ShouldRestore)
+        {
+            return;
+        }
+
+        Traverse.Create(__instance).Field("tumbleLaunch").SetValue(__state.CachedLaunchLevel);
+    }
+}
+
+/// <summary>
+/// Filters only manual stop requests from the local player. Returning false drops the request
+/// before the original runs.
+/// </summary>
+[HarmonyPatch(typeof(PlayerTumble), nameof(PlayerTumble.TumbleRequest))]
+internal static class TumbleWingsInputCompatibilityPatch
+{
+    /// <summary>
+    /// Each message is logged once per session.
+    /// </summary>
+    private static bool hasLoggedSuppression;
+    private static bool hasLoggedManualInput;
+    private static bool hasLoggedInactiveState;
+
+    [HarmonyPrefix]
+    private static bool Prefix(PlayerTumble __instance, bool _isTumbling, bool _playerInput)
+    {
+        // Start requests and stop requests not from player input pass through unchanged.
+        if (_isTumbling || !_playerInput)
+        {
+            return true;
+        }
+
+        PlayerAvatar avatar = __instance.playerAvatar;
+        if (!avatar || !avatar.isLocal)
+        {
+            return true;
+        }
+
+        bool protectedByTumblewing =
+            TumbleWingsFlightPatch.ShouldPreventAutomaticUntumble(avatar);
+
+        if (!protectedByTumblewing)
+        {
+            if (!hasLoggedInactiveState)
+            {
+                hasLoggedInactiveState = true;
+                Tumblewing.PluginLogger.LogInfo(
+                    "Untumble request allowed: Tumblewing protection is inactive.");
+            }
+
+            return true;
+        }
+
+        bool manualJump = SemiFunc.InputDown(InputKey.Jump);
+        bool manualUntumble = SemiFunc.InputDown(InputKey.Tumble);
+
+        // Jump or the tumble key still ends the tumble while protection is on.
+        if (manualJump || manualUntumble)
+        {
+            if (!hasLoggedManualInput)
+            {
+                hasLoggedManualInput = true;
+                Tumblewing.PluginLogger.LogInfo(
+                    $"Manual untumble input detected. " +
+                    $"Jump: {manualJump}. " +
+                    $"Tumble: {manualUntumble}.");
+            }
+
+            return true;
+        }
+
+        // During the flight and the post-flight control window, only Jump and the
+        // dedicated tumble control may end the tumble.
+
+        if (!hasLoggedSuppression)
+        {
+            hasLoggedSuppression = true;
+            Tumblewing.PluginLogger.LogInfo(
+                "Tumblewing blocked movement-based automatic untumbling.");
+        }
+
+        return false;
+    }
+}

@@ -5,6 +5,7 @@
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class PlayerController : MonoBehaviour
 {
@@ -29,6 +30,8 @@ public class PlayerLocalCamera : MonoBehaviour
 
 public class PlayerAvatar : MonoBehaviour
 {
+    public static PlayerAvatar instance;
+    public bool isTumbling;
     public bool isLocal;
     public bool isDisabled;
     public bool deadSet;
@@ -73,7 +76,7 @@ public class PlayerTumble : MonoBehaviour
     public void TumbleSet(bool _isTumbling, bool _playerInput)
     {
         bool starting = _isTumbling && !isTumbling;
-        isTumbling = _isTumbling;
+        isTumbling = playerAvatar.isTumbling = _isTumbling;
 
         if (starting && _playerInput)
         {
@@ -146,10 +149,33 @@ public class StatsManager : MonoBehaviour
     public Dictionary<string, int> playerUpgradeLaunch = new();
 }
 
+public enum InputKey
+{
+    Jump,
+    Tumble,
+}
+
+public class TumbleWingsUI : MonoBehaviour
+{
+    public Image imageBar;
+    public bool shown;
+
+    public void Show() => shown = true;
+
+    // The bar stays hidden unless it is shown again in this frame.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Update() => shown = false;
+}
+
 public static class SemiFunc
 {
     // Set to false to play a client in multiplayer.
     public static bool masterClientOrSingleplayer = true;
+
+    // The keys that the player holds down.
+    public static readonly HashSet<InputKey> keysDown = new();
+
+    public static bool InputDown(InputKey _key) => keysDown.Contains(_key);
 
     public static bool IsMasterClientOrSingleplayer() => masterClientOrSingleplayer;
 

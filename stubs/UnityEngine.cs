@@ -160,6 +160,27 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards) => new() { forward = forward.normalized };
     }
 
+    public struct Color
+    {
+        public float r;
+        public float g;
+        public float b;
+        public float a;
+
+        public Color(float r, float g, float b, float a = 1f)
+        {
+            this.r = r;
+            this.g = g;
+            this.b = b;
+            this.a = a;
+        }
+
+        public static Color white => new(1f, 1f, 1f);
+        public static Color red => new(1f, 0f, 0f);
+
+        public override string ToString() => FormattableString.Invariant($"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})");
+    }
+
     public static class Mathf
     {
         public static int RoundToInt(float f) => (int)MathF.Round(f);
@@ -173,5 +194,15 @@ namespace UnityEngine
     public static class Time
     {
         public static float fixedDeltaTime = 0.02f;
+    }
+}
+
+namespace UnityEngine.UI
+{
+    public class Image : MonoBehaviour
+    {
+        public Color color { get; set; } = Color.white;
+
+        public Transform rectTransform => transform;
     }
 }

@@ -2,15 +2,6 @@ using UnityEngine;
 
 public class DamageTests : PluginTest
 {
-    private static Scene Flying()
-    {
-        Tumblewing.RequireManualTumble.Value = false;
-        Scene scene = new(1f);
-        scene.Tumble.TumbleRequest(true, true);
-        scene.Step();
-        return scene;
-    }
-
     private static int BonusAt(HurtCollider collider, Rigidbody rb, float speed)
     {
         rb.velocity = new Vector3(0f, 0f, speed);
@@ -22,7 +13,7 @@ public class DamageTests : PluginTest
     [Fact]
     public void A_flying_tumble_hurts_an_enemy_with_a_speed_bonus_for_that_hit_alone()
     {
-        Scene scene = Flying();
+        Scene scene = Tumbling(1f);
         scene.Tumble.rb.velocity = new Vector3(0f, 0f, 13f);
         Enemy enemy = new GameObject("Enemy").AddComponent<Enemy>();
 
@@ -35,7 +26,7 @@ public class DamageTests : PluginTest
     [Fact]
     public void The_bonus_follows_its_speed_curve()
     {
-        Scene scene = Flying();
+        Scene scene = Tumbling(1f);
 
         Assert.Equal(0, BonusAt(scene.HurtCollider, scene.Tumble.rb, 7.9f));
         Assert.Equal(16, BonusAt(scene.HurtCollider, scene.Tumble.rb, 14f));
@@ -45,14 +36,12 @@ public class DamageTests : PluginTest
     [Fact]
     public void Another_collider_or_a_tumble_not_flying_deals_no_bonus()
     {
-        Scene flying = Flying();
+        Scene flying = Tumbling(1f);
         GameObject other = new("Other Hurt Collider");
         other.transform.parent = flying.Tumble.transform;
         HurtCollider otherCollider = other.AddComponent<HurtCollider>();
         otherCollider.enemyDamage = 10;
-        Scene notFlying = new(0f);
-        notFlying.Tumble.TumbleRequest(true, true);
-        notFlying.Step();
+        Scene notFlying = Tumbling(0f);
 
         Assert.Equal(0, BonusAt(otherCollider, flying.Tumble.rb, 13f));
         Assert.Equal(0, BonusAt(notFlying.HurtCollider, notFlying.Tumble.rb, 13f));
@@ -61,7 +50,7 @@ public class DamageTests : PluginTest
     [Fact]
     public void A_landing_in_flight_takes_no_impact_hurt_and_resets_the_local_players_falling()
     {
-        Scene scene = Flying();
+        Scene scene = Tumbling(1f);
         scene.Controller.Start();
         scene.Controller.CollisionController.falling = true;
         scene.Tumble.impactHurtDamage = 25;
@@ -77,10 +66,9 @@ public class DamageTests : PluginTest
     [Fact]
     public void A_landing_without_flight_hurts_and_a_remote_flight_leaves_the_local_falling()
     {
-        Scene notFlying = new(0f);
-        notFlying.Tumble.TumbleRequest(true, true);
+        Scene notFlying = Tumbling(0f);
         notFlying.Tumble.impactHurtDamage = 25;
-        Scene remote = Flying();
+        Scene remote = Tumbling(1f);
         remote.Avatar.isLocal = false;
         remote.Controller.Start();
         remote.Controller.CollisionController.falling = true;

@@ -20,6 +20,25 @@ public class FlightTests : PluginTest
     }
 
     [Fact]
+    public void A_tumble_by_input_with_wings_counts_as_manual_and_launches_as_if_tumbleLaunch_were_0()
+    {
+        Scene withoutWings = new(0f);
+        Scene withWings = new(1f);
+        withoutWings.Tumble.tumbleLaunch = withWings.Tumble.tumbleLaunch = 3;
+
+        withoutWings.Tumble.TumbleRequest(true, true);
+        withWings.Tumble.TumbleRequest(true, true);
+        float launchWithWings = withWings.Tumble.rb.velocity.magnitude;
+        string log = CaptureLog(withWings.Step);
+
+        Assert.Equal(16f, withoutWings.Tumble.rb.velocity.magnitude, 3);
+        Assert.Equal(10f, launchWithWings, 3);
+        Assert.Equal(3, withWings.Tumble.tumbleLaunch);
+        Assert.Contains("Manual tumble: True.", log);
+        Assert.DoesNotContain("Forced tumble detected.", log);
+    }
+
+    [Fact]
     public void No_flight_starts_without_wings_or_on_a_client()
     {
         Scene withoutWings = new(0f);
@@ -39,10 +58,7 @@ public class FlightTests : PluginTest
     [Fact]
     public void A_grab_ends_the_flight_and_the_tumble_gets_no_second_one_until_it_ends()
     {
-        Tumblewing.RequireManualTumble.Value = false;
-        Scene scene = new(1f);
-        scene.Tumble.TumbleRequest(true, true);
-        scene.Step();
+        Scene scene = Tumbling(1f);
 
         scene.GrabObject.playerGrabbing.Add(scene.Avatar);
         scene.Step();
@@ -63,10 +79,7 @@ public class FlightTests : PluginTest
     [Fact]
     public void Zero_gravity_ends_the_flight_and_uses_up_the_tumble()
     {
-        Tumblewing.RequireManualTumble.Value = false;
-        Scene scene = new(1f);
-        scene.Tumble.TumbleRequest(true, true);
-        scene.Step();
+        Scene scene = Tumbling(1f);
 
         scene.Avatar.activeZeroGravityAffect = new object();
         scene.Step();
@@ -84,15 +97,19 @@ public class FlightTests : PluginTest
         Scene scene = new(1f);
         scene.Tumble.tumbleStunTimer = 1f;
         scene.Tumble.tumbleOverride = true;
-        scene.Tumble.TumbleRequest(true, false);
 
-        string waiting = CaptureLog(scene.Step);
+        string waiting = CaptureLog(() =>
+        {
+            scene.Tumble.TumbleRequest(true, false);
+            scene.Step();
+        });
         scene.Tumble.tumbleStunTimer = 0f;
         scene.Step();
         bool flyingWhileOverridden = Flying(scene);
         scene.Tumble.tumbleOverride = false;
         string recovered = CaptureLog(scene.Step);
 
+        Assert.Contains("Tumble origin recorded. Player input: False.", waiting);
         Assert.Contains("Forced tumble detected.", waiting);
         Assert.False(flyingWhileOverridden);
         Assert.Contains("Forced tumble recovery complete.", recovered);
@@ -109,7 +126,6 @@ public class FlightTests : PluginTest
     [Fact]
     public void Ground_activation_follows_its_setting_and_crouching_on_the_ground_blocks_it()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Tumblewing.AllowGroundTumbleActivation.Value = false;
         Scene scene = new(1f);
         scene.Tumble.transform.position = Vector3.zero;
@@ -132,7 +148,6 @@ public class FlightTests : PluginTest
     [Fact]
     public void The_flight_turns_toward_the_camera_and_pushes_along_the_input()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Scene scene = new(1f);
         scene.Avatar.localCamera.transform.forward = new Vector3(1f, 0f, 0f);
         scene.Avatar.InputDirectionRaw = Vector3.forward;
@@ -147,7 +162,6 @@ public class FlightTests : PluginTest
     [Fact]
     public void The_speed_cap_follows_the_launch_level_in_StatsManager_else_tumbleLaunch()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Scene scene = new(1f);
         StatsManager.instance.playerUpgradeLaunch[scene.Avatar.steamID] = 3;
         scene.Tumble.TumbleRequest(true, true);
@@ -167,7 +181,6 @@ public class FlightTests : PluginTest
     [Fact]
     public void The_flight_expires_when_its_time_runs_out()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Scene scene = new(0.5f);
         scene.Tumble.TumbleRequest(true, true);
 

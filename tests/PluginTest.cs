@@ -21,6 +21,17 @@ public abstract class PluginTest
         SemiFunc.masterClientOrSingleplayer = true;
     }
 
+    /// <summary>
+    /// A scene whose player has started a tumble and taken one step: with wings, it flies.
+    /// </summary>
+    protected static Scene Tumbling(float upgradeTumbleWings, bool playerInput = true)
+    {
+        Scene scene = new(upgradeTumbleWings);
+        scene.Tumble.TumbleRequest(true, playerInput);
+        scene.Step();
+        return scene;
+    }
+
     protected static string CaptureLog(Action action)
     {
         TextWriter console = Console.Out;

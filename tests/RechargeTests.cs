@@ -16,7 +16,6 @@ public class RechargeTests : PluginTest
     [Fact]
     public void A_fully_used_flight_locks_red_until_a_quarter_has_recharged_then_recharges_slower_in_orange()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Scene scene = new(0.5f);
         scene.Tumble.TumbleRequest(true, true);
         for (int step = 0; step < 130; step++)
@@ -30,7 +29,7 @@ public class RechargeTests : PluginTest
         bool isLocked = true;
         string unlock = CaptureLog(() =>
         {
-            while (isLocked)
+            for (int step = 0; isLocked && step < 100; step++)
             {
                 scene.Step();
                 Cooldown(scene, out isLocked);
@@ -50,7 +49,6 @@ public class RechargeTests : PluginTest
     [Fact]
     public void A_partly_used_flight_adds_orange_cooldown_that_turning_recharge_off_clears()
     {
-        Tumblewing.RequireManualTumble.Value = false;
         Scene scene = new(1f);
         scene.Tumble.TumbleRequest(true, true);
         for (int step = 0; step < 10; step++)
