@@ -2,8 +2,6 @@ using UnityEngine;
 
 public class FlightTests : PluginTest
 {
-    private static bool Flying(Scene scene) => TumbleWingsFlightPatch.IsFlightActive(scene.Avatar);
-
     [Fact]
     public void A_tumble_by_input_with_wings_flies_for_its_wing_level_in_place_of_the_game_logic()
     {

@@ -42,7 +42,7 @@ public class InputCompatibilityTests : PluginTest
         withoutWings.Tumble.TumbleRequest(false, true);
         remote.Tumble.TumbleRequest(false, true);
 
-        Assert.False(TumbleWingsFlightPatch.IsFlightActive(forced.Avatar));
+        Assert.False(Flying(forced));
         Assert.True(forced.Tumble.isTumbling);
         Assert.False(withoutWings.Tumble.isTumbling);
         Assert.False(remote.Tumble.isTumbling);

@@ -32,6 +32,21 @@ public abstract class PluginTest
         return scene;
     }
 
+    /// <summary>
+    /// A scene whose player has used up a whole 2.5 s flight (wing level 0.5) and tumbles on, a few
+    /// steps into the red cooldown.
+    /// </summary>
+    protected static Scene AfterAFullFlight()
+    {
+        Scene scene = new(0.5f);
+        scene.Tumble.TumbleRequest(true, true);
+        for (int step = 0; step < 130; step++)
+            scene.Step();
+        return scene;
+    }
+
+    protected static bool Flying(Scene scene) => TumbleWingsFlightPatch.IsFlightActive(scene.Avatar);
+
     protected static string CaptureLog(Action action)
     {
         TextWriter console = Console.Out;

@@ -16,16 +16,13 @@ public class RechargeTests : PluginTest
     [Fact]
     public void A_fully_used_flight_locks_red_until_a_quarter_has_recharged_then_recharges_slower_in_orange()
     {
-        Scene scene = new(0.5f);
-        scene.Tumble.TumbleRequest(true, true);
-        for (int step = 0; step < 130; step++)
-            scene.Step();
+        Scene scene = AfterAFullFlight();
         scene.Tumble.TumbleRequest(false, false);
         scene.Step();
         scene.Tumble.TumbleRequest(true, true);
 
         float redStep = StepCooldown(scene);
-        bool flyingWhileLocked = TumbleWingsFlightPatch.IsFlightActive(scene.Avatar);
+        bool flyingWhileLocked = Flying(scene);
         bool isLocked = true;
         string unlock = CaptureLog(() =>
         {
@@ -36,7 +33,7 @@ public class RechargeTests : PluginTest
             }
         });
         float progressAtUnlock = Cooldown(scene, out _);
-        bool flyingAfterUnlock = TumbleWingsFlightPatch.IsFlightActive(scene.Avatar);
+        bool flyingAfterUnlock = Flying(scene);
         float orangeStep = StepCooldown(scene);
 
         Assert.False(flyingWhileLocked);

@@ -20,11 +20,8 @@ public class WingsBarTests : PluginTest
     [Fact]
     public void While_recharging_the_bar_shows_the_cooldown_red_while_locked_then_orange()
     {
-        Scene scene = new(0.5f);
-        scene.Tumble.TumbleRequest(true, true);
+        Scene scene = AfterAFullFlight();
 
-        for (int step = 0; step < 130; step++)
-            scene.Step();
         Color locked = scene.WingsUI.imageBar.color;
         float lockedProgress = scene.WingsUI.imageBar.rectTransform.localScale.x;
         for (int step = 0; step < 40; step++)
