@@ -771,7 +771,7 @@ internal static class TumbleWingsFlightPatch
                 .Field("activeZeroGravityAffect")
                 .GetValue();
 
-        bool wingsDisabledOrActive =
+        bool flightBlocked =
             playerAvatar.isDisabled ||
             playerAvatar.deadSet ||
             upgradeTumbleWingsVisualsPink ||
@@ -779,7 +779,7 @@ internal static class TumbleWingsFlightPatch
 
         // Disabled, dead, pink wing visuals or zero-gravity effects end any flight. They also use
         // up this tumble's activation.
-        if (wingsDisabledOrActive)
+        if (flightBlocked)
         {
             EndFlight(state, false);
             state.HasUsedFlightThisTumble = true;
@@ -977,7 +977,7 @@ internal static class TumbleWingsFlightPatch
             6f +
             (launchUpgradeLevel * DriftForcePerLaunchLevel);
 
-        float launchScarceFlightSpeed =
+        float flightSpeedCap =
             10f +
             (launchUpgradeLevel * SpeedPerLaunchLevel);
 
@@ -1049,21 +1049,21 @@ internal static class TumbleWingsFlightPatch
             }
 
             // The speed clamp applies even without a camera or input.
-            float previousVelocity = rb.velocity.magnitude;
+            float previousSpeed = rb.velocity.magnitude;
 
             rb.velocity = Vector3.ClampMagnitude(
                 rb.velocity,
-                launchScarceFlightSpeed);
+                flightSpeedCap);
 
             if (!state.SpeedCapLogged)
             {
                 state.SpeedCapLogged = true;
 
                 Tumblewing.PluginLogger.LogInfo(
-                    $"Tumblewing speed cap: {launchScarceFlightSpeed:F1}. "
+                    $"Tumblewing speed cap: {flightSpeedCap:F1}. "
                     + $"Launch level: {launchUpgradeLevel}. "
                     + $"Steering force: {driftForce:F1}. "
-                    + $"Current speed: {previousVelocity:F1}.");
+                    + $"Current speed: {previousSpeed:F1}.");
             }
         }
 
