@@ -1267,10 +1267,8 @@ internal static class TumbleWingsLaunchBoostPatch
 
         // The cached value is written back in the postfix, whose early return is controlled by
         // ShouldRestore.
-        int launchLevel = tumbleTraverse.Field("tumbleLaunch").GetValue<int>();
-
         __state.ShouldRestore = true;
-        __state.CachedLaunchLevel = launchLevel;
+        __state.CachedLaunchLevel = tumbleTraverse.Field("tumbleLaunch").GetValue<int>();
         tumbleTraverse.Field("tumbleLaunch").SetValue(0);
     }
 
@@ -1340,7 +1338,7 @@ internal static class TumbleWingsInputCompatibilityPatch
             {
                 hasLoggedManualInput = true;
                 Tumblewing.PluginLogger.LogInfo(
-                    $"Manual untumble input detected. " +
+                    "Manual untumble input detected. " +
                     $"Jump: {manualJump}. " +
                     $"Tumble: {manualUntumble}.");
             }

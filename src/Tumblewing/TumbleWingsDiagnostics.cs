@@ -579,7 +579,7 @@ namespace Tumblewing
                 state.ActivationDiagnosticsLogged = true;
 
                 Tumblewing.Logger.LogInfo(
-                    $"[Activation Diagnostics] " +
+                    "[Activation Diagnostics] " +
                     $"Grounded: {isGrounded}. " +
                     $"Crouching: {avatar.isCrouching}. " +
                     $"Ground activation allowed: {allowGroundActivation}. " +
